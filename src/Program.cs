@@ -424,9 +424,9 @@ namespace satin_pdf_write
             string face = "";
             if (s.TryGetValue("face", out face))
             {
-                face = "verdana";
                 face = face.ToLower();
                 // Faces are created once and cached in fonts under their lowercase name.
+                BaseFont previous = bf;
                 if (!fonts.TryGetValue(face.ToLower(), out bf))
                 {
                     try
@@ -478,8 +478,9 @@ namespace satin_pdf_write
 
                             default:
                                 g.WriteLog("Font not supported " + face);
-                                // An unsupported face returns before size, colour, align and style
-                                // are read.
+                                // An unsupported face keeps the previous one and returns before
+                                // size, colour, align and style are read.
+                                bf = previous;
                                 return;
                         }
                         bf = fonts[face];
@@ -487,7 +488,7 @@ namespace satin_pdf_write
                     }
                     catch { bf = fonts["verdana"]; };
                 }
-                paragraph.Font = new Font(bf, float.Parse(fontsize), Font.NORMAL, bc);
+                paragraph.Font = new iTextSharp.text.Font(bf, float.Parse(fontsize), iTextSharp.text.Font.NORMAL, bc);
             }
             string size = "";
             if (s.TryGetValue("size", out size))
@@ -544,7 +545,7 @@ namespace satin_pdf_write
             if (phrase.Length == 0) return;
             // Text takes the paragraph's Font at the moment it is added, so a font tag in
             // mid-paragraph changes only the text that follows it.
-            paragraph.Add(phrase);
+            paragraph.Add(new Chunk(phrase, paragraph.Font));
         }
         private static Dictionary<string, string> getParameters(string command)
         {
