@@ -86,12 +86,12 @@ namespace satin_pdf_write
             {
                 r = new StreamReader(File.Open(instructions, FileMode.Open));
                 buffer = r.ReadToEnd();
+                r.Close();
                 if (buffer == "")
                 {
                     g.WriteLog("Empty command file");
                     return 1100;
                 }
-                r.Close();
                 abuffer = buffer.ToCharArray();
                 pos = 0;
             }
@@ -189,7 +189,6 @@ namespace satin_pdf_write
         }
         private static string substituteFields()
         {
-            string sPath = Path.GetTempFileName();
             try
             {
                 r = new StreamReader(File.Open(a["command"], FileMode.Open));
@@ -238,9 +237,8 @@ namespace satin_pdf_write
             }
 
 
-            // The search restarts from the start of the buffer after each replacement, so a value
-            // that itself holds {…} is expanded again. An unknown name stays in the text without
-            // its braces.
+            // The search goes on after each replacement, so a value that itself holds {…} is
+            // kept as it is. An unknown name stays in the text without its braces.
             int pos = buffer.IndexOf("{");
             while (pos != -1)
             {
@@ -251,15 +249,17 @@ namespace satin_pdf_write
                     return a["command"];
                 }
                 string name = buffer.Substring(pos + 1, pos1 - pos - 1);
+                int tail = buffer.Length - pos1 - 1;
                 if (fieldList.ContainsKey(name.Trim().ToLower()))
                 {
                     buffer = buffer.Substring(0, pos) + fieldList[name.Trim().ToLower()] + buffer.Substring(pos1 + 1);
                 }
                 else
                     buffer = buffer.Substring(0, pos) + name + buffer.Substring(pos1 + 1);
-                pos = buffer.IndexOf("{");
+                pos = buffer.IndexOf("{", buffer.Length - tail);
             }
 
+            string sPath = Path.GetTempFileName();
             StreamWriter sw = new StreamWriter(sPath);
             sw.Write(buffer);
             sw.Flush();
@@ -352,7 +352,8 @@ namespace satin_pdf_write
             }
 
 
-            if (scale == "0")
+            // With neither size nor scale the image keeps its own size.
+            if (scale == "0" && size != "0")
             {
                 // size is a percentage of the width between the margins. A4 is 595 pt wide with 36
                 // pt margins, so size=50 gives about 261.5 pt, and the height keeps the image's
@@ -361,7 +362,7 @@ namespace satin_pdf_write
                 float b = (a / jpg.Width) * jpg.Height;
                 jpg.ScaleAbsolute(a, b);
             }
-            else
+            else if (scale != "0")
                 jpg.ScalePercent(a);
 
             string align = "";
@@ -683,17 +684,17 @@ namespace satin_pdf_write
 
             int pos = 0;
             char[] a = phrase.ToCharArray();
-            // A phrase with no space and no '>' is text.
+            // A phrase with no space and no '>' is text, and so is one that starts with either.
             while (a[pos] != ' ' && a[pos] != '>')
             {
                 r += a[pos];
                 pos++;
                 if (pos == phrase.Length) return "string";
             }
-            if (r.Length == 0) return "null";
-            // Membership is a substring test on commands, so any word found anywhere in that
-            // string counts as a command. Words that are not found are treated as text.
-            if (commands.IndexOf(r.ToLower()) == -1) return "string";
+            if (r.Length == 0) return "string";
+            // Only a word that starts with '<' can be a command. Membership is a substring test
+            // on commands, and words that are not found are treated as text.
+            if (r[0] != '<' || commands.IndexOf(r.ToLower()) == -1) return "string";
             return r.ToLower();
 
 

@@ -34,6 +34,7 @@ public class ProgramTests
         foreach (string arg in args.Length > 0 ? args : new[] { "command=in.txt", "output=out.pdf" }) start.ArgumentList.Add(arg);
         start.ArgumentList.Add("path=" + dir);
         start.Environment["MONO_IOMAP"] = "all";
+        start.Environment["TMPDIR"] = Directory.CreateDirectory(Path.Combine(dir, "tmp")).FullName;
         start.Environment["SystemRoot"] = Path.Combine(Root, "stubs", "Windows");
         using Process p = Process.Start(start);
         p.StandardOutput.ReadToEnd();
@@ -60,13 +61,16 @@ public class ProgramTests
     [Fact]
     public void WritesTextRunsAndParagraphs()
     {
-        Assert.Equal(1, Run("Dear Alice\n<p50>Your |order<1>| shipped\n<page>Last line"));
+        Assert.Equal(1, Run("Dear Alice\n<p50>Your |order<1>| shipped\n<page>Last line<p> with a space<p>in stock"));
         string pdf = Pdf();
         Assert.Contains("(Dear Alice)Tj", pdf);
         Assert.Contains("0 -14.17 Td", pdf);
         Assert.Contains("order<1>", pdf);
         Assert.Contains("(Last line)Tj", pdf);
+        Assert.Contains("(with a space)Tj", pdf);
+        Assert.Contains("(in stock)Tj", pdf);
         Assert.Contains("Success", Log());
+        Assert.Empty(Directory.GetFiles(Path.Combine(dir, "tmp")));
     }
 
     [Fact]
@@ -105,11 +109,12 @@ public class ProgramTests
     [Fact]
     public void ImageComesFromTheImagesFolderSizedOrScaled()
     {
-        Assert.Equal(1, Run("<img src=C:\\pics\\logo.png size=50 align=page-left><img src=logo.png scale=200>"));
+        Assert.Equal(1, Run("<img src=C:\\pics\\logo.png size=50 align=page-left><img src=logo.png scale=200><img src=logo.png>"));
         string pdf = Pdf();
         Assert.Contains("/Subtype/Image", pdf);
         Assert.Contains("261.5 0 0 130.75 36 ", pdf);
         Assert.Contains("8 0 0 4 ", pdf);
+        Assert.Contains("4 0 0 2 ", pdf);
     }
 
     [Fact]
