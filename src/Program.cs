@@ -107,7 +107,6 @@ namespace satin_pdf_write
 
 
             FontFactory.RegisterDirectory("C:\\WINDOWS\\Fonts");
-            StringBuilder sb = new StringBuilder();
             fonts = new Dictionary<string, BaseFont>();
             // The Verdana faces are loaded first, because setFont falls back to them and style
             // uses them.
@@ -172,7 +171,6 @@ namespace satin_pdf_write
 
                     // Commands with no case here are dropped unless they start with "<p".
                     default:
-                        string s = getCommand(p);
                         if (p.StartsWith("<p")) doParagraph(p);
                         break;
                 }
@@ -428,11 +426,11 @@ namespace satin_pdf_write
                 face = face.ToLower();
                 // Faces are created once and cached in fonts under their lowercase name.
                 BaseFont previous = bf;
-                if (!fonts.TryGetValue(face.ToLower(), out bf))
+                if (!fonts.TryGetValue(face, out bf))
                 {
                     try
                     {
-                        switch (face.ToLower())
+                        switch (face)
                         {
 
                             case "arial":
