@@ -134,8 +134,7 @@ namespace satin_pdf_write
                 return 1101;
             }
             writer = PdfWriter.GetInstance(document, fs);
-            // Level 0 writes the streams uncompressed.
-            writer.CompressionLevel = 0;
+            writer.CompressionLevel = PdfStream.NO_COMPRESSION;
             document.Open();
            
             mLeft = 0;

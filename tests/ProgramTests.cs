@@ -45,7 +45,7 @@ public class ProgramTests
     string Log() => File.ReadAllText(Path.Combine(dir, "PDF-write.txt"));
 
     // The PDF's bytes with its page contents inflated: the served iTextSharp deflates them even
-    // at CompressionLevel 0.
+    // at NO_COMPRESSION.
     string Pdf()
     {
         byte[] pdf = File.ReadAllBytes(Path.Combine(dir, "out.pdf"));
