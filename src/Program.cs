@@ -50,21 +50,21 @@ namespace satin_pdf_write
            { "output", "m", "", "PDF Files" }
            };
 
-        static Dictionary<string, string> a = null;
+        static Dictionary<string, string> arguments = null;
 
         static string path;
 
         static Library.G g;
         static int Main(string[] args)
         {
-            a = Library.G.getParameters(args, parameters);
+            arguments = Library.G.getParameters(args, parameters);
             path = Library.G.getExecutablePath();
-            if (a.ContainsKey("path")) path = a["path"];
+            if (arguments.ContainsKey("path")) path = arguments["path"];
             if (!path.EndsWith("\\")) path += "\\";
             g = new Library.G("PDF-Write", "PDF-write.txt", path);
-            g.write_header("", a);
+            g.write_header("", arguments);
 
-            if (!a.ContainsKey("command"))
+            if (!arguments.ContainsKey("command"))
             {
                 g.WriteLog("command file required");
                 // Exit codes are 500 for a missing argument, 1100 for an unreadable or empty
@@ -72,12 +72,12 @@ namespace satin_pdf_write
                 return 500;
             }
 
-            if (!a.ContainsKey("output"))
+            if (!arguments.ContainsKey("output"))
             {
                 g.WriteLog("output file name required");
                 return 500;
             }
-            pdffile = a["output"];
+            pdffile = arguments["output"];
 
 
             instructions = substituteFields();
@@ -188,7 +188,7 @@ namespace satin_pdf_write
         {
             try
             {
-                r = new StreamReader(File.Open(a["command"], FileMode.Open));
+                r = new StreamReader(File.Open(arguments["command"], FileMode.Open));
                 buffer = r.ReadToEnd();
 
                 r.Close();
@@ -199,28 +199,28 @@ namespace satin_pdf_write
                 g.WriteLog("File open error " + e.Message);
                 // On any read failure the original command path is returned, so Main runs the
                 // unsubstituted instructions.
-                return a["command"];
+                return arguments["command"];
             }
             StreamReader sfieldnames = null;
-            string stl;
+            string fieldText;
             string[] fields;
             Dictionary<string, string> fieldList = new Dictionary<string, string>();
             try
             {
-                sfieldnames = new StreamReader(File.Open(a["fields"], FileMode.Open));
-                stl = sfieldnames.ReadToEnd();
+                sfieldnames = new StreamReader(File.Open(arguments["fields"], FileMode.Open));
+                fieldText = sfieldnames.ReadToEnd();
                 sfieldnames.Close();
 
             }
             catch (Exception e)
             {
                 g.WriteLog("File open error " + e.Message);
-                return a["command"];
+                return arguments["command"];
             }
 
             // The fields file has the form name=value|name=value. Names are trimmed and
             // lowercased, and entries without exactly one '=' are skipped.
-            fields = stl.Split(new char[] { '|' });
+            fields = fieldText.Split(new char[] { '|' });
             foreach (string field in fields)
             {
                 string[] pair = field.Split(new char[] { '=' });
@@ -243,7 +243,7 @@ namespace satin_pdf_write
                 if (pos1 == -1)
                 {
                     g.WriteLog("Field close } not found");
-                    return a["command"];
+                    return arguments["command"];
                 }
                 string name = buffer.Substring(pos + 1, pos1 - pos - 1);
                 int tail = buffer.Length - pos1 - 1;
@@ -283,11 +283,11 @@ namespace satin_pdf_write
                 int blue = Convert.ToInt32(color.Substring(5, 2), 16);
                 l.LineColor = new iTextSharp.text.BaseColor(red, green, blue);
             }
-            string lineheight;
-            if (!s.TryGetValue("size", out lineheight)) lineheight = "3";
+            string linewidth;
+            if (!s.TryGetValue("size", out linewidth)) linewidth = "3";
 
             float p;
-            if (!(float.TryParse(lineheight, out p))) p = 3;
+            if (!(float.TryParse(linewidth, out p))) p = 3;
             // The line width is the size value divided by 5, so the default of 3 gives 0.6 pt. The
             // offset is 0.9 × font size, so 12 gives 10.8 pt.
             l.LineWidth = p / 5f;
@@ -337,10 +337,10 @@ namespace satin_pdf_write
             }
 
 
-            iTextSharp.text.Image jpg = null;
+            iTextSharp.text.Image image = null;
             try
             {
-                jpg = iTextSharp.text.Image.GetInstance(file);
+                image = iTextSharp.text.Image.GetInstance(file);
             }
             catch (Exception e)
             {
@@ -356,11 +356,11 @@ namespace satin_pdf_write
                 // pt margins, so size=50 gives about 261.5 pt, and the height keeps the image's
                 // proportions.
                 a = ((document.PageSize.Width - document.RightMargin - document.LeftMargin)) * a / 100;
-                float b = (a / jpg.Width) * jpg.Height;
-                jpg.ScaleAbsolute(a, b);
+                float b = (a / image.Width) * image.Height;
+                image.ScaleAbsolute(a, b);
             }
             else if (scale != "0")
-                jpg.ScalePercent(a);
+                image.ScalePercent(a);
 
             string align = "";
             if (!s.TryGetValue("align", out align))
@@ -369,11 +369,11 @@ namespace satin_pdf_write
             }
 
             // An align value not listed here keeps the image's own alignment.
-            if (align.ToLower() == "page-centre") jpg.Alignment = iTextSharp.text.Image.ALIGN_CENTER;
-            else if (align.ToLower() == "page-left") jpg.Alignment = iTextSharp.text.Image.ALIGN_LEFT;
-            else if (align.ToLower() == "page-right") jpg.Alignment = iTextSharp.text.Image.ALIGN_RIGHT;
+            if (align.ToLower() == "page-centre") image.Alignment = iTextSharp.text.Image.ALIGN_CENTER;
+            else if (align.ToLower() == "page-left") image.Alignment = iTextSharp.text.Image.ALIGN_LEFT;
+            else if (align.ToLower() == "page-right") image.Alignment = iTextSharp.text.Image.ALIGN_RIGHT;
 
-            paragraph.Add(jpg);
+            paragraph.Add(image);
             doParagraph("<p>");
 
 
@@ -583,13 +583,13 @@ namespace satin_pdf_write
                     pos++;
                     if (pos == a1.Length) return results;
                 }
-                string qq = "|\"";
+                string quotes = "|\"";
                 int start1 = pos;
                 string res = "";
                 // A value quoted with | or " can hold spaces and '>'. An unquoted value ends at a
                 // space or '>', and it is added only if one of these follows it. Example: <font
                 // face="arial bold" size=14> gives face and size.
-                if (qq.IndexOf(a1[pos]) != -1)
+                if (quotes.IndexOf(a1[pos]) != -1)
                 {
                     char endq = a1[pos];
 
